@@ -44,10 +44,10 @@ namespace DynamicGroups.AD
             LdapList = new Hashtable();
             rootDSE = new DirectoryEntry(GetRootDSE());
             usersDSE = new DirectoryEntry(GetUsers());
-            // A null filter becomes a match-all filter with no objectClass restriction; a given
-            // filter is ANDed with objectClass=user. Because of this the LdapFilter-null check in
-            // GetLDAP never sees null.
-            _group.LdapFilter = (group.LdapFilter == null) ? "(objectClass=*)" : "(&(objectClass=user)" + _group.LdapFilter + ")";
+            // A null filter becomes a filter for every user under the scope; a given filter is
+            // ANDed with objectClass=user. Because of this the LdapFilter-null check in GetLDAP
+            // never sees null.
+            _group.LdapFilter = (group.LdapFilter == null) ? "(objectClass=user)" : "(&(objectClass=user)" + _group.LdapFilter + ")";
             GetAD();
             GetLDAP();
         }

@@ -42,5 +42,12 @@ namespace DynamicGroups.Tests
             Run("<Group Name=\"Sales\" LdapFilter=\"(department=Sales)\" />");
             Assert.Equal(new[] { "Ann", "Carl", "Dora", "Managers" }, Members("Sales"));
         }
+
+        [Fact]
+        public void ScopeAloneSyncsTheUsersUnderIt()
+        {
+            Run("<Group Name=\"Staff\" Scope=\"OU=Staff,DC=example,DC=test\" />");
+            Assert.Equal(new[] { "Ann", "Bob", "Carl" }, Members("Staff"));
+        }
     }
 }
