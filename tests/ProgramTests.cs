@@ -1,5 +1,6 @@
 using DynamicGroups.ConfigFile;
 using NLog;
+using NLog.Targets;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.IO;
@@ -48,6 +49,36 @@ namespace DynamicGroups.Tests
         {
             Run("<Group Name=\"Staff\" Scope=\"OU=Staff,DC=example,DC=test\" />");
             Assert.Equal(new[] { "Ann", "Bob", "Carl" }, Members("Staff"));
+        }
+
+        [Fact]
+        public void ScopeAndFilterSyncTheMatchingUsersUnderTheScope()
+        {
+            Run("<Group Name=\"Staff Sales\" Scope=\"OU=Staff,DC=example,DC=test\" LdapFilter=\"(department=Sales)\" />");
+            Assert.Equal(new[] { "Ann", "Carl" }, Members("Staff Sales"));
+        }
+
+        [Fact]
+        public void FailingGroupsAreLeftAloneAndTheRestGoOn()
+        {
+            List<string> before = Members("Staff");
+            Run("<Group Name=\"Staff\" LdapFilter=\"(department=Sales\" /><Group Name=\"Nobody\" LdapFilter=\"(department=IT)\" />"
+                + "<Group Name=\"Sales\" LdapFilter=\"(department=Sales)\" />");
+            Assert.Equal(before, Members("Staff"));
+            Assert.Equal(new[] { "Ann", "Carl", "Dora", "Managers" }, Members("Sales"));
+        }
+
+        [Fact]
+        public void MissingConfigFileIsLoggedAndChangesNothing()
+        {
+            var memory = new MemoryTarget();
+            LogManager.Configuration.AddRuleForOneLevel(LogLevel.Error, memory);
+            LogManager.ReconfigExistingLoggers();
+            List<string> before = Members("Staff");
+            Parser.fileName = Path.Combine(Path.GetTempPath(), "missing", "DynamicGroups.xml");
+            Program.Main(new string[0]);
+            Assert.Contains(memory.Logs, line => line.Contains("Unable to read config file"));
+            Assert.Equal(before, Members("Staff"));
         }
     }
 }
