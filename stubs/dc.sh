@@ -4,7 +4,7 @@
 # is given with LDAP_SERVER, LDAP_USER and LDAP_PASSWORD set, then stops samba and passes on its exit code.
 # Usage: bash stubs/dc.sh COMMAND [ARGS...]
 set -e
-command -v samba-tool >/dev/null && command -v ldapadd >/dev/null || {
+dpkg -s samba-ad-dc samba-ad-provision ldap-utils >/dev/null 2>&1 || {
     apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y samba-ad-dc samba-ad-provision ldap-utils
 }
 dir=$(mktemp -d)
