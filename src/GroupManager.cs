@@ -134,6 +134,9 @@ namespace DynamicGroups.AD
                 }
                 finally
                 {
+                    // The searcher does not dispose its root; the scope's own entry is released here.
+                    if (_group.Scope != null)
+                        searcher.SearchRoot.Dispose();
                     if (searcher != null)
                         ((IDisposable)searcher).Dispose();
                 }
@@ -161,7 +164,7 @@ namespace DynamicGroups.AD
                 AddUsers();
 
                 // Sends every staged add and remove to the directory in one write. A failure here
-                // is logged, while CountAdded and CountRemoved keep the counts already added up.
+                // is logged, and CountAdded and CountRemoved go back to zero as nothing was written.
                 usersDSE.CommitChanges();
 
                 log.Trace("Processed group: " + _group.Name + " with no errors.");
@@ -169,6 +172,8 @@ namespace DynamicGroups.AD
             catch (Exception e)
             {
                 log.Error("Unable to process changes for group: " + _group.Name + ". " + e.Message);
+                CountAdded = 0;
+                CountRemoved = 0;
             }
         }
 
@@ -230,10 +235,11 @@ namespace DynamicGroups.AD
         {
             try
             {
-                DirectoryEntry root = new DirectoryEntry("LDAP://RootDSE");
-                string adPath = "LDAP://" + root.Properties["defaultNamingContext"][0].ToString();
-                root.Dispose();
-                return adPath;
+                using (DirectoryEntry root = new DirectoryEntry("LDAP://RootDSE"))
+                {
+                    string adPath = "LDAP://" + root.Properties["defaultNamingContext"][0].ToString();
+                    return adPath;
+                }
             }
             catch (Exception e)
             {

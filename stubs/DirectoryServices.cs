@@ -158,6 +158,8 @@ namespace System.DirectoryServices
             this.filter = filter;
         }
 
+        public DirectoryEntry SearchRoot => root;
+
         public int PageSize { get; set; }
 
         /// <summary>
