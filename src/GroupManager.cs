@@ -138,7 +138,7 @@ namespace DynamicGroups.AD
                     if (_group.Scope != null)
                         searcher.SearchRoot.Dispose();
                     if (searcher != null)
-                        ((IDisposable)searcher).Dispose();
+                        searcher.Dispose();
                 }
             }
             catch (Exception e)
@@ -272,7 +272,7 @@ namespace DynamicGroups.AD
                 finally
                 {
                     if (searcher != null)
-                        ((IDisposable)searcher).Dispose();
+                        searcher.Dispose();
                 }
             }
             catch (Exception e)
@@ -319,7 +319,7 @@ namespace DynamicGroups.AD
         {
             Dispose(true);
             // The finalizer is suppressed because the handles are already released.
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
         }
     }
 }
