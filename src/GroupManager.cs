@@ -237,8 +237,7 @@ namespace DynamicGroups.AD
             {
                 using (DirectoryEntry root = new DirectoryEntry("LDAP://RootDSE"))
                 {
-                    string adPath = "LDAP://" + root.Properties["defaultNamingContext"][0].ToString();
-                    return adPath;
+                    return "LDAP://" + root.Properties["defaultNamingContext"][0].ToString();
                 }
             }
             catch (Exception e)
@@ -265,9 +264,7 @@ namespace DynamicGroups.AD
                 try
                 {
                     SearchResult entry = searcher.FindOne();
-                    string usersPath = "LDAP://" + (string)entry.Properties["distinguishedName"][0];
-                    entry = null;
-                    return usersPath;
+                    return "LDAP://" + entry.Properties["distinguishedName"][0];
                 }
                 finally
                 {
