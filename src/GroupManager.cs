@@ -19,7 +19,7 @@ namespace DynamicGroups.AD
         private GroupEntry _group = null;
         private DirectorySearcher searcher = null;
         private DirectoryEntry rootDSE = null;
-        private DirectoryEntry usersDSE = null;
+        private DirectoryEntry groupDSE = null;
         private Hashtable AdList = null;
         private Hashtable LdapList = null;
         private bool hasError = false;
@@ -43,7 +43,7 @@ namespace DynamicGroups.AD
             AdList = new Hashtable();
             LdapList = new Hashtable();
             rootDSE = new DirectoryEntry(GetRootDSE());
-            usersDSE = new DirectoryEntry(GetUsers());
+            groupDSE = new DirectoryEntry(GetGroupPath());
             // A null filter becomes a filter for every user under the scope; a given filter is
             // ANDed with objectClass=user. Because of this the LdapFilter-null check in GetLDAP
             // never sees null.
@@ -165,7 +165,7 @@ namespace DynamicGroups.AD
 
                 // Sends every staged add and remove to the directory in one write. A failure here
                 // is logged, and CountAdded and CountRemoved go back to zero as nothing was written.
-                usersDSE.CommitChanges();
+                groupDSE.CommitChanges();
 
                 log.Trace("Processed group: " + _group.Name + " with no errors.");
             }
@@ -184,14 +184,14 @@ namespace DynamicGroups.AD
         {
             try
             {
-                foreach (string username in AdList.Keys)
+                foreach (string userDN in AdList.Keys)
                 {
-                    if (!LdapList.ContainsKey(username))
+                    if (!LdapList.ContainsKey(userDN))
                     {
                         // The member attribute holds distinguished names, which is why the lists
                         // use the DN as key and the sAMAccountName only as value.
-                        usersDSE.Properties["member"].Remove(username);
-                        log.Trace("removed: " + username + " from AD group: " + _group.Name + ".");
+                        groupDSE.Properties["member"].Remove(userDN);
+                        log.Trace("removed: " + userDN + " from AD group: " + _group.Name + ".");
                         CountRemoved = CountRemoved + 1;
                     }
                 }
@@ -210,12 +210,12 @@ namespace DynamicGroups.AD
         {
             try
             {
-                foreach (string username in LdapList.Keys)
+                foreach (string userDN in LdapList.Keys)
                 {
-                    if (!AdList.ContainsKey(username))
+                    if (!AdList.ContainsKey(userDN))
                     {
-                        usersDSE.Properties["member"].Add(username);
-                        log.Trace("added: " + username + " to AD group: " + _group.Name + ".");
+                        groupDSE.Properties["member"].Add(userDN);
+                        log.Trace("added: " + userDN + " to AD group: " + _group.Name + ".");
                         CountAdded = CountAdded + 1;
                     }
                 }
@@ -254,7 +254,7 @@ namespace DynamicGroups.AD
         /// Get the distinguished name of the group we are processing
         /// </summary>
         /// <returns></returns>
-        private string GetUsers()
+        private string GetGroupPath()
         {
             try
             {
@@ -300,8 +300,8 @@ namespace DynamicGroups.AD
                 searcher = null;
                 rootDSE?.Dispose();
                 rootDSE = null;
-                usersDSE?.Dispose();
-                usersDSE = null;
+                groupDSE?.Dispose();
+                groupDSE = null;
 
                 disposedValue = true;
             }
